@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 using Lidgren.Network;
 
-public delegate void OnNewMessageHandler(string sender, string message);
+public delegate void OnNewMessageHandler();
 
 public class SlimeChatClient : MonoBehaviour
 {
@@ -27,8 +27,8 @@ public class SlimeChatClient : MonoBehaviour
 	OnNewMessageHandler OnNewMessage;
 
 	string ServerVersion = "v.0.0.6";
-	string ServerIP = "203.0.113.10";
-	int ServerPort = 15000;
+	public string ServerIP = "203.0.113.10";
+	public int ServerPort = 15000;
 
 	uint MyID;
 	bool HideJoinLeft = false;

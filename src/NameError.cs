@@ -1,0 +1,7 @@
+public enum NameError : byte
+{
+    NoError,
+    BadCharacters,
+    Existing,
+    ToLong
+}
