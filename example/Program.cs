@@ -46,12 +46,13 @@ public abstract class Scene
         UnityEngine.Object.Destroy(root);
     }
 
-    // A line of the user's input, then a frame.
+    // A line of the user's input, then the frame that takes it and the one that shows its result.
     public void Do(string line)
     {
         string[] words = line.Split(' ', 2);
         if (!Input(words[0], words.Length > 1 ? words[1] : string.Empty))
             Console.WriteLine("Unknown input: " + line);
+        Frame();
         Frame();
     }
 
@@ -98,7 +99,7 @@ public class DesktopScene : Scene
             s.Append("[" + c.Kind + "] " + c.Text);
             if (c.TextColor.b == 1f && c.TextColor.r == 0f)
                 s.Append("  (blue)");
-            if (c.Alpha < 1f)
+            if (c.Alpha.ToString("0.00") != "1.00")
                 s.Append("  (alpha " + c.Alpha.ToString("0.00") + ")");
             s.AppendLine();
         }

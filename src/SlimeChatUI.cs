@@ -96,6 +96,7 @@ public class SlimeChatUI : MonoBehaviour
 
     private void OnGUI()
     {
+        GUI.color = new Color(GUI.color.r, GUI.color.g, GUI.color.b, this.fadeOut / 400f);
         GUI.SetNextControlName("FocusAway");
         GUIStyle style = new GUIStyle(GUI.skin.GetStyle("box"));
         style.normal.background = this.chatTex;
@@ -152,6 +153,11 @@ public class SlimeChatUI : MonoBehaviour
                 if (GUILayout.Button("Create Room", style2, new GUILayoutOption[0]))
                 {
                     this.createroom = true;
+                    this.showRooms = false;
+                }
+                if (GUILayout.Button("Settings", style2, new GUILayoutOption[0]))
+                {
+                    this.showsettings = true;
                     this.showRooms = false;
                 }
                 scroll = GUILayout.BeginScrollView(scroll, GUILayout.MaxWidth(Screen.width), GUILayout.Height(Screen.height - 180));
