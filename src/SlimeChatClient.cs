@@ -291,6 +291,10 @@ public class SlimeChatClient : MonoBehaviour
 						{
 							NameErrorText.text = "This name is already in use!";
 						}
+						else if (msg.Contains("The name is to long!"))
+						{
+							NameErrorText.text = "The name is to long. (Only 30 Characters allowed)";
+						}
 						else
 						{
 							AddChatMessage("<color=red><b>Server</b></color>", msg);
@@ -342,7 +346,7 @@ public class SlimeChatClient : MonoBehaviour
 								}
 								else
 								{
-									AddChatMessage("<color=red><b>Server</b></color>", Players[pid] + " changed the name to " + name + ".");
+									AddChatMessage("<color=red><b>Server</b></color>", Players[pid].ColoredName + " changed the name to " + name + ".");
 								}
 							}
 							// The stored name is updated even when notices are hidden.
