@@ -41,6 +41,11 @@ public class ChatServer
 
     public static void Main(string[] args)
     {
+        if (args.Length == 0)
+        {
+            Console.WriteLine("Usage: ChatServer VERSION [PORT]   (v.0.0.5 desktop, v.0.0.6 phone)");
+            return;
+        }
         ChatServer chat = new ChatServer(args[0], args.Length > 1 ? int.Parse(args[1]) : 15000);
         string line;
         while ((line = Console.ReadLine()) != null)
