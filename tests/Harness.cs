@@ -16,7 +16,6 @@ public class Peer
 {
     readonly NetClient client;
     public uint Id;
-    public readonly List<string> Notices = new List<string>();
 
     public Peer(int port, string version, string device)
     {
@@ -44,8 +43,6 @@ public class Peer
         {
             if (m.MessageType == NetIncomingMessageType.StatusChanged && m.ReadByte() == (byte)NetConnectionStatus.Connected)
                 Id = m.SenderConnection.RemoteHailMessage.ReadUInt32();
-            else if (m.MessageType == NetIncomingMessageType.Data && m.ReadByte() == (byte)MessageType.ServerMessage)
-                Notices.Add(m.ReadString());
         }
     }
 
@@ -87,12 +84,12 @@ public abstract class ChatTest : IDisposable
     }
 
     // Runs frames of every scene and polls every peer until the condition holds.
-    protected void Until(Func<bool> done, double seconds = 5)
+    protected void Until(Func<bool> done)
     {
         Stopwatch watch = Stopwatch.StartNew();
         while (!done())
         {
-            Assert.True(watch.Elapsed.TotalSeconds < seconds, "timed out:\n" + string.Join("\n", Scenes.ConvertAll(s => s.Screen())));
+            Assert.True(watch.Elapsed.TotalSeconds < 5, "timed out:\n" + string.Join("\n", Scenes.ConvertAll(s => s.Screen())));
             foreach (Scene s in Scenes)
                 s.Frame();
             foreach (Peer p in Peers)

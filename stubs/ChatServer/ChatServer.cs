@@ -213,8 +213,7 @@ public class ChatServer
             else m.Write((string)v);
         }
         List<NetConnection> targets = to.ToList();
-        foreach (NetConnection c in targets)
-            server.SendMessage(m, c, NetDeliveryMethod.ReliableOrdered);
+        server.SendMessage(m, targets, NetDeliveryMethod.ReliableOrdered, 0);
         Console.WriteLine("sent " + type + " " + string.Join(" ", values) + " to " + string.Join(",", targets.Select(c => players.TryGetValue(c, out Player p) ? p.ID : 0)));
     }
 }

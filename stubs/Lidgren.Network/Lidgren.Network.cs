@@ -76,7 +76,6 @@ namespace Lidgren.Network
             Peer = Request.Accept();
             Peer.Tag = this;
             Peer.Send(hail.Data, DeliveryMethod.ReliableOrdered);
-            ((NetServer)owner).Connections.Add(this);
             owner.SetStatus(this, NetConnectionStatus.Connected, "Approved");
         }
 
@@ -216,21 +215,14 @@ namespace Lidgren.Network
 
     public class NetServer : NetPeer
     {
-        public List<NetConnection> Connections = new List<NetConnection>();
-
         public NetServer(NetPeerConfiguration config) : base(config) { }
 
         public override void Start() => manager.Start(IPAddress.Loopback, IPAddress.IPv6Loopback, Configuration.Port);
 
-        public void SendMessage(NetOutgoingMessage msg, NetConnection recipient, NetDeliveryMethod method)
+        public void SendMessage(NetOutgoingMessage msg, IList<NetConnection> recipients, NetDeliveryMethod method, int sequenceChannel)
         {
-            recipient.Peer.Send(msg.Data, DeliveryMethod.ReliableOrdered);
-        }
-
-        public void SendToAll(NetOutgoingMessage msg, NetDeliveryMethod method)
-        {
-            foreach (NetConnection c in Connections)
-                SendMessage(msg, c, method);
+            foreach (NetConnection c in recipients)
+                c.Peer.Send(msg.Data, DeliveryMethod.ReliableOrdered);
         }
 
         public void Shutdown(string bye)
@@ -252,12 +244,6 @@ namespace Lidgren.Network
             NetConnection c = new NetConnection(this) { Request = request };
             c.RemoteHailMessage = new NetIncomingMessage(NetIncomingMessageType.Data, c, hail);
             Enqueue(new NetIncomingMessage(NetIncomingMessageType.ConnectionApproval, c, hail));
-        }
-
-        protected override void OnDisconnected(NetConnection connection, string reason)
-        {
-            Connections.Remove(connection);
-            base.OnDisconnected(connection, reason);
         }
     }
 }
