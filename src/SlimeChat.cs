@@ -30,6 +30,8 @@ public class SlimeChat
         }
        
         NetPeerConfiguration config = new NetPeerConfiguration(ServerVersion);
+        if (c_client != null)
+            c_client.Shutdown("Reconnect");
         c_client = new NetClient(config);
         c_client.Start();
 
@@ -178,7 +180,7 @@ public class SlimeChat
                                     {
                                         ChatMessages.Add(target, new List<ChatMessage>());
                                         Tabs.Add(new TabInfo(target, false));
-                                        Object.FindObjectOfType<SlimeChatUI>().GetComponent<SlimeChatUI>().selectedTab = Tabs[0];
+                                        Object.FindObjectOfType<SlimeChatUI>().GetComponent<SlimeChatUI>().selectedTab = Tabs[Tabs.Count - 1];
                                     }
                                     ChatMessages[target].Add(new ChatMessage(Players[senderid].ColoredName, chatmessage));
                                     if (ChatMessages[target].Count > 50)
@@ -304,6 +306,7 @@ public class SlimeChat
                     {
                         ChatMessages["SlimeChat"].Add(new ChatMessage("Server", "You got disconnected! Reason: " + reason));
                         Players.Clear();
+                        RoomMessages.Clear();
                     }
                     else if (connectionStatus == NetConnectionStatus.Connected)
                     {

@@ -90,6 +90,8 @@ public class SlimeChatClient : MonoBehaviour
 		// Lidgren only connects peers whose app identifier matches, so this string has to equal
 		// the server's.
 		NetPeerConfiguration config = new NetPeerConfiguration(ServerVersion);
+		if (c_client != null)
+			c_client.Shutdown("Reconnect");
 		c_client = new NetClient(config);
 		c_client.Start();
 

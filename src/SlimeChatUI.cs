@@ -366,6 +366,7 @@ public class SlimeChatUI : MonoBehaviour
         PlayerPrefs.SetInt("HideJoinLeft", SlimeChat.HideJoinLeft ? 1 : 0);
         PlayerPrefs.Save();
         SlimeChat.Disconnect();
+        SlimeChat.OnNewMessage -= new OnNewMessageHandler(this.OnNewMessage);
     }
 
     private void OnApplicationQuit()

@@ -94,12 +94,13 @@ public class DesktopTests : ChatTest
         Peer eve = Join("Eve");
         Name("Me");
         Type("/w Bob psst");
-        Until(() => Screen.Contains("[button] #Bob  (blue)"));
+        Until(() => Screen.Contains("[label] Me: psst"));
+        scene.Do("click #SlimeChat");
         bob.Send(MessageType.ChatMessage, "/w Me back");
         eve.Send(MessageType.ChatMessage, "/w Bob not for you");
+        Until(() => Screen.Contains("[button] #Bob  (blue)"));
         Settle();
         scene.Do("click #Bob");
-        Assert.Contains("[label] Me: psst", Screen);
         Assert.Contains("[label] Bob: back", Screen);
         Assert.DoesNotContain("(blue)", Screen);
         Assert.DoesNotContain("not for you", Screen);
@@ -116,7 +117,13 @@ public class DesktopTests : ChatTest
         Peer bob = Join("Bob");
         Name("Me");
         bob.Send(MessageType.RoomCreate, "lobby");
+        Until(() => SlimeChat.RoomMessages.ContainsKey("lobby"));
+        // A dropped connection: the room list sent again on reconnect holds the known room and a new one.
+        SlimeChat.Disconnect();
+        bob.Send(MessageType.RoomCreate, "zoo");
         Settle();
+        Frames(6);
+        Until(() => SlimeChat.Status() == NetConnectionStatus.Connected && SlimeChat.RoomMessages.ContainsKey("zoo"));
         scene.Do("click Rooms");
         Assert.Contains("[button] Join #lobby", Screen);
         scene.Do("click Create Room");

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -26,6 +27,7 @@ public class PhoneTests : ChatTest
         Join("Bob");
         Until(() => Screen.Contains("Bob joined the Chat.") && Screen.Contains("Online: 2"));
 
+        int sockets = Sockets();
         Server.Stop();
         Until(() => Screen.Contains("Server</b></color>: You got disconnected! Reason: Server stopped"));
         Server = new ChatServer(Version, Port);
@@ -35,7 +37,11 @@ public class PhoneTests : ChatTest
         scene.Frame(1f);
         scene.Frame(1f);
         Until(() => scene.Client.Status() == Lidgren.Network.NetConnectionStatus.Connected && Screen.Contains("Online: 1"));
+        // The new server holds as many sockets as the old; the client's first connection is shut down.
+        Assert.Equal(sockets, Sockets());
     }
+
+    static int Sockets() => new DirectoryInfo("/proc/self/fd").GetFiles().Count(f => f.LinkTarget?.StartsWith("socket:") == true);
 
     void Name(string name)
     {

@@ -90,7 +90,6 @@ namespace Lidgren.Network
         protected readonly NetManager manager;
         readonly EventBasedNetListener listener = new EventBasedNetListener();
         readonly Queue<NetIncomingMessage> queue = new Queue<NetIncomingMessage>();
-        protected bool stopping;
         public NetPeerConfiguration Configuration;
 
         protected NetPeer(NetPeerConfiguration config)
@@ -117,15 +116,19 @@ namespace Lidgren.Network
         public NetIncomingMessage ReadMessage()
         {
             if (manager.IsRunning)
-            {
                 manager.PollEvents();
-                if (stopping)
-                    manager.Stop();
-            }
             return queue.Count > 0 ? queue.Dequeue() : null;
         }
 
         public void Recycle(NetIncomingMessage msg) { }
+
+        // As in Lidgren, the peer's socket and thread live on after a disconnect, until Shutdown.
+        public void Shutdown(string bye)
+        {
+            NetDataWriter w = Text(bye);
+            manager.DisconnectAll(w.Data, 0, w.Length);
+            manager.Stop();
+        }
 
         protected virtual void OnRequest(ConnectionRequest request) => request.Reject();
 
@@ -188,7 +191,6 @@ namespace Lidgren.Network
             if (server == null || server.Status == NetConnectionStatus.Disconnected)
                 return;
             server.Peer.Disconnect(Text(reason));
-            manager.Stop();
             SetStatus(server, NetConnectionStatus.Disconnected, reason);
         }
 
@@ -209,7 +211,6 @@ namespace Lidgren.Network
             if (connection.Status == NetConnectionStatus.Disconnected)
                 return;
             base.OnDisconnected(connection, reason);
-            stopping = true;
         }
     }
 
@@ -223,13 +224,6 @@ namespace Lidgren.Network
         {
             foreach (NetConnection c in recipients)
                 c.Peer.Send(msg.Data, DeliveryMethod.ReliableOrdered);
-        }
-
-        public void Shutdown(string bye)
-        {
-            NetDataWriter w = Text(bye);
-            manager.DisconnectAll(w.Data, 0, w.Length);
-            manager.Stop();
         }
 
         // A request whose app identifier differs is refused; the others wait for Approve or Deny.
