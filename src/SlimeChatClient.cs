@@ -166,17 +166,17 @@ public class SlimeChatClient : MonoBehaviour
 					break;
 
 				case NetIncomingMessageType.StatusChanged:
-					NetConnectionStatus status = (NetConnectionStatus)inc.ReadByte();
+					NetConnectionStatus connectionStatus = (NetConnectionStatus)inc.ReadByte();
 					string reason = inc.ReadString();
 
-					if (status == NetConnectionStatus.Disconnected)
+					if (connectionStatus == NetConnectionStatus.Disconnected)
 					{
 						AddChatMessage("<color=red><b>Server</b></color>", "You got disconnected! Reason: " + reason);
 						// Clearing the roster keeps stale entries from a dropped session from
 						// colliding with the next session's logins.
 						Players.Clear();
 					}
-					else if (status == NetConnectionStatus.Connected)
+					else if (connectionStatus == NetConnectionStatus.Connected)
 					{
 						// The server's hail carries this client's id; whisper and room-create
 						// handling compare against MyID, which stays at its previous value until a
@@ -186,9 +186,9 @@ public class SlimeChatClient : MonoBehaviour
 					break;
 				case NetIncomingMessageType.Data:
 
-					MessageType id = (MessageType)inc.ReadByte();
+					MessageType type = (MessageType)inc.ReadByte();
 
-					if (id == MessageType.PlayerList)
+					if (type == MessageType.PlayerList)
 					{
 						// PlayerList replaces the whole roster; each entry is id, name, then
 						// status.
@@ -200,21 +200,21 @@ public class SlimeChatClient : MonoBehaviour
 						{
 							uint pid = inc.ReadUInt32();
 							string name = inc.ReadString();
-							int status2 = inc.ReadInt32();
-							Players.Add(pid, new Player(name, status2, pid));
+							int status = inc.ReadInt32();
+							Players.Add(pid, new Player(name, status, pid));
 						}
 
 						TitleText.text = "Slime Rancher Chat - Online: " + Players.Count;
 					}
-					else if (id == MessageType.PlayerLogin)
+					else if (type == MessageType.PlayerLogin)
 					{
 						uint pid = inc.ReadUInt32();
 						string name = inc.ReadString();
-						int status2 = inc.ReadInt32();
+						int status = inc.ReadInt32();
 
 						// Dictionary.Add throws if pid is already listed, so a repeated login
 						// needs a logout first.
-						Players.Add(pid, new Player(name, status2, pid));
+						Players.Add(pid, new Player(name, status, pid));
 
 						// An empty name marks a player who has not chosen one yet; they are
 						// announced later through ChangeName instead.
@@ -227,7 +227,7 @@ public class SlimeChatClient : MonoBehaviour
 						}
 						TitleText.text = "Slime Rancher Chat - Online: " + Players.Count;
 					}
-					else if (id == MessageType.PlayerLogout)
+					else if (type == MessageType.PlayerLogout)
 					{
 						uint pid = inc.ReadUInt32();
 						if (Players.ContainsKey(pid))
@@ -243,7 +243,7 @@ public class SlimeChatClient : MonoBehaviour
 							TitleText.text = "Slime Rancher Chat - Online: " + Players.Count;
 						}
 					}
-					else if (id == MessageType.ChatMessage)
+					else if (type == MessageType.ChatMessage)
 					{
 						uint pid = inc.ReadUInt32();
 						string msg = inc.ReadString();
@@ -253,7 +253,7 @@ public class SlimeChatClient : MonoBehaviour
 							AddChatMessage(Players[pid].ColoredName, msg);
 						}
 					}
-					else if (id == MessageType.NoName)
+					else if (type == MessageType.NoName)
 					{
 						NameError error = (NameError)inc.ReadByte();
 						// NoError here is the server asking for a name, not a successful rename.
@@ -275,7 +275,7 @@ public class SlimeChatClient : MonoBehaviour
 							NameErrorText.text = "The name is to long. (Only 30 Characters allowed)";
 						}
 					}
-					else if (id == MessageType.ServerMessage)
+					else if (type == MessageType.ServerMessage)
 					{
 						string msg = inc.ReadString();
 						// These branches match the server's wording by substring, so a change in
@@ -302,7 +302,7 @@ public class SlimeChatClient : MonoBehaviour
 							AddChatMessage("<color=red><b>Server</b></color>", msg);
 						}
 					}
-					else if (id == MessageType.PrivateMessage)
+					else if (type == MessageType.PrivateMessage)
 					{
 						uint from = inc.ReadUInt32();
 						uint to = inc.ReadUInt32();
@@ -325,7 +325,7 @@ public class SlimeChatClient : MonoBehaviour
 							}
 						}
 					}
-					else if (id == MessageType.ChangeName)
+					else if (type == MessageType.ChangeName)
 					{
 						uint pid = inc.ReadUInt32();
 						string name = inc.ReadString();
@@ -355,7 +355,7 @@ public class SlimeChatClient : MonoBehaviour
 							Players[pid].Name = name;
 						}
 					}
-					else if (id == MessageType.RoomCreate)
+					else if (type == MessageType.RoomCreate)
 					{
 						string room = inc.ReadString();
 						uint senderId = inc.ReadUInt32();
@@ -368,11 +368,11 @@ public class SlimeChatClient : MonoBehaviour
 							FindObjectOfType<SlimeChatUI>().GetComponent<SlimeChatUI>().selectedTab = newTab;
 						}
 					}
-					else if (id == MessageType.RoomRemove)
+					else if (type == MessageType.RoomRemove)
 					{
-						string newRoom = inc.ReadString();
+						string room = inc.ReadString();
 					}
-					else if (id == MessageType.RoomList)
+					else if (type == MessageType.RoomList)
 					{
 						int count = inc.ReadInt32();
 						for (int i = 0; i < count; i++)
@@ -380,20 +380,20 @@ public class SlimeChatClient : MonoBehaviour
 							string room = inc.ReadString();
 						}
 					}
-					else if (id == MessageType.RoomMessage)
+					else if (type == MessageType.RoomMessage)
 					{
 						string room = inc.ReadString();
 						uint senderId = inc.ReadUInt32();
-						string text2 = inc.ReadString();
+						string msg = inc.ReadString();
 					}
-					else if (id == MessageType.ChangeStatus)
+					else if (type == MessageType.ChangeStatus)
 					{
-						uint id2 = inc.ReadUInt32();
-						int status2 = inc.ReadInt32();
+						uint pid = inc.ReadUInt32();
+						int status = inc.ReadInt32();
 
-						if (Players.ContainsKey(id2))
+						if (Players.ContainsKey(pid))
 						{
-							Players[id2].Status = status2;
+							Players[pid].Status = status;
 						}
 					}
 					break;
