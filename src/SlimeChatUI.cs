@@ -29,14 +29,14 @@ public class SlimeChatUI : MonoBehaviour
         SlimeChat.HideJoinLeft = PlayerPrefs.GetInt("HideJoinLeft", 0) == 1;
         this.fadeouttime = SlimeChat.FadeOutTime.ToString();
         SlimeChat.Connect();
-        SlimeChat.OnNewMessage += new OnNewMessageHandler(this.OnNewMessage);
+        SlimeChat.OnNewMessage += this.OnNewMessage;
         this.selectedTab = SlimeChat.Tabs[0];
     }
 
     private void OnNewMessage()
     {
         this.scroll = new Vector2(0f, 1000000f);
-        this.fadeOutTime = (float) SlimeChat.FadeOutTime;
+        this.fadeOutTime = SlimeChat.FadeOutTime;
         this.fadeIn = true;
     }
 
@@ -100,31 +100,31 @@ public class SlimeChatUI : MonoBehaviour
         GUI.SetNextControlName("FocusAway");
         GUIStyle style = new GUIStyle(GUI.skin.GetStyle("box"));
         style.normal.background = this.chatTex;
-        GUILayout.BeginArea(new Rect(0f, 0f, (float) Screen.width, (float) Screen.height), style);
+        GUILayout.BeginArea(new Rect(0f, 0f, Screen.width, Screen.height), style);
         style = new GUIStyle(GUI.skin.GetStyle("label"));
         style.alignment = TextAnchor.MiddleCenter;
         style.fontSize = 30;
-        GUILayout.Label("Slime Rancher Chat - Online: " + SlimeChat.Players.Count, style, new GUILayoutOption[] { GUILayout.Width((float) Screen.width) });
+        GUILayout.Label("Slime Rancher Chat - Online: " + SlimeChat.Players.Count, style, GUILayout.Width(Screen.width));
         GUIStyle style2 = new GUIStyle(GUI.skin.GetStyle("button"));
         style2.alignment = TextAnchor.MiddleCenter;
         style2.wordWrap = false;
         style2.normal.textColor = Color.black;
         style2.normal.background = this.messageTex;
         style2.fontSize = 30;
-        GUILayout.BeginHorizontal(new GUILayoutOption[0]);
-        if (GUILayout.Button("<", style2, new GUILayoutOption[] { GUILayout.Width(40f) }))
+        GUILayout.BeginHorizontal();
+        if (GUILayout.Button("<", style2, GUILayout.Width(40f)))
         {
             this.scrollTabs += new Vector2(-50f, 0f);
         }
-        this.scrollTabs = GUILayout.BeginScrollView(this.scrollTabs, GUIStyle.none, GUIStyle.none, new GUILayoutOption[0]);
-        GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+        this.scrollTabs = GUILayout.BeginScrollView(this.scrollTabs, GUIStyle.none, GUIStyle.none);
+        GUILayout.BeginHorizontal();
         foreach (TabInfo current in SlimeChat.Tabs)
         {
             if (SlimeChat.HasUnreadMessage(current.Name, current.IsRoom))
             {
                 style2.normal.textColor = Color.blue;
             }
-            if (GUILayout.Button("#" + current.Name, style2, new GUILayoutOption[] { GUILayout.MaxWidth(200f) }))
+            if (GUILayout.Button("#" + current.Name, style2, GUILayout.MaxWidth(200f)))
             {
                 this.selectedTab = current;
                 this.scroll = new Vector2(0f, 1000000f);
@@ -135,7 +135,7 @@ public class SlimeChatUI : MonoBehaviour
         }
         GUILayout.EndHorizontal();
         GUILayout.EndScrollView();
-        if (GUILayout.Button(">", style2, new GUILayoutOption[] { GUILayout.Width(40f) }))
+        if (GUILayout.Button(">", style2, GUILayout.Width(40f)))
         {
             this.scrollTabs += new Vector2(50f, 0f);
         }
@@ -150,12 +150,12 @@ public class SlimeChatUI : MonoBehaviour
         {
             if (this.selectedTab.Name == "SlimeChat" && this.showRooms)
             {
-                if (GUILayout.Button("Create Room", style2, new GUILayoutOption[0]))
+                if (GUILayout.Button("Create Room", style2))
                 {
                     this.createroom = true;
                     this.showRooms = false;
                 }
-                if (GUILayout.Button("Settings", style2, new GUILayoutOption[0]))
+                if (GUILayout.Button("Settings", style2))
                 {
                     this.showsettings = true;
                     this.showRooms = false;
@@ -164,7 +164,7 @@ public class SlimeChatUI : MonoBehaviour
                 foreach (string current in SlimeChat.RoomMessages.Keys)
                 {
                     if (!SlimeChat.IsInRoom(current))
-                        if (GUILayout.Button("Join #" + current, style2, new GUILayoutOption[0]))
+                        if (GUILayout.Button("Join #" + current, style2))
                         {
                             TabInfo tab = new TabInfo(current, true);
                             SlimeChat.Tabs.Add(tab);
@@ -173,7 +173,7 @@ public class SlimeChatUI : MonoBehaviour
                         }
                 }
                 GUILayout.EndScrollView();
-                if (GUILayout.Button("Back to Chat", style2, new GUILayoutOption[0]))
+                if (GUILayout.Button("Back to Chat", style2))
                 {
                     this.createroom = false;
                     this.showRooms = false;
@@ -181,13 +181,13 @@ public class SlimeChatUI : MonoBehaviour
             }
             else if(this.selectedTab.Name == "SlimeChat" && this.createroom)
             {
-                GUILayout.BeginHorizontal(new GUILayoutOption[0]);
+                GUILayout.BeginHorizontal();
                 GUILayout.Label("Room Name: ");
                 roomname = GUILayout.TextField(roomname);
                 GUILayout.EndHorizontal();
                 if (roomname.Length > 0)
                 {
-                    if (GUILayout.Button("Create Room", style2, new GUILayoutOption[0]))
+                    if (GUILayout.Button("Create Room", style2))
                     {
                         SlimeChat.CreateRoom(roomname);
                         this.createroom = false;
@@ -198,7 +198,7 @@ public class SlimeChatUI : MonoBehaviour
                 {
                     GUILayout.Label("Room name is to short!", style2);
                 }
-                if (GUILayout.Button("Back to Chat", style2, new GUILayoutOption[0]))
+                if (GUILayout.Button("Back to Chat", style2))
                 {
                     this.createroom = false;
                     this.showRooms = false;
@@ -217,14 +217,14 @@ public class SlimeChatUI : MonoBehaviour
                         SlimeChat.FadeOutTime = 30;
                     }
                 GUILayout.EndHorizontal();
-                if (GUILayout.Button("Save & Back", style2, new GUILayoutOption[0]))
+                if (GUILayout.Button("Save & Back", style2))
                 {
                     this.showsettings = false;
                 }
             }
             else
             {
-                this.scroll = GUILayout.BeginScrollView(this.scroll, new GUILayoutOption[] { GUILayout.MaxWidth((float) Screen.width), GUILayout.Height((float) (Screen.height - 160)) });
+                this.scroll = GUILayout.BeginScrollView(this.scroll, GUILayout.MaxWidth(Screen.width), GUILayout.Height(Screen.height - 160));
                 foreach (ChatMessage current in SlimeChat.ChatMessages[this.selectedTab.Name])
                 {
                     current.Read = true;
@@ -248,7 +248,7 @@ public class SlimeChatUI : MonoBehaviour
         }
         else if(selectedTab.IsRoom && SlimeChat.RoomMessages.ContainsKey(this.selectedTab.Name))
         {
-            this.scroll = GUILayout.BeginScrollView(this.scroll, new GUILayoutOption[] { GUILayout.MaxWidth((float) Screen.width), GUILayout.Height((float) (Screen.height - 160)) });
+            this.scroll = GUILayout.BeginScrollView(this.scroll, GUILayout.MaxWidth(Screen.width), GUILayout.Height(Screen.height - 160));
             foreach (ChatMessage current in SlimeChat.RoomMessages[this.selectedTab.Name])
             {
                 current.Read = true;
@@ -305,9 +305,9 @@ public class SlimeChatUI : MonoBehaviour
         if (!this.showRooms && !this.createroom && !this.showsettings)
         {
             GUI.SetNextControlName("FocusChat");
-            GUILayout.BeginHorizontal(new GUILayoutOption[0]);
-            this.chatMessage = GUILayout.TextField(this.chatMessage, new GUILayoutOption[] { GUILayout.Height(50f), GUILayout.Width((float)((this.selectedTab.Name == "SlimeChat") ? (Screen.width - 210) : (Screen.width - 130))) });
-            if (GUILayout.Button("Send", style2, new GUILayoutOption[] { GUILayout.Height(50f), GUILayout.Width(80f) }) && this.chatMessage.Length > 0)
+            GUILayout.BeginHorizontal();
+            this.chatMessage = GUILayout.TextField(this.chatMessage, GUILayout.Height(50f), GUILayout.Width((this.selectedTab.Name == "SlimeChat") ? (Screen.width - 210) : (Screen.width - 130)));
+            if (GUILayout.Button("Send", style2, GUILayout.Height(50f), GUILayout.Width(80f)) && this.chatMessage.Length > 0)
             {
                 if (!selectedTab.IsRoom && this.selectedTab.Name == "SlimeChat")
                 {
@@ -325,7 +325,7 @@ public class SlimeChatUI : MonoBehaviour
             }
             if (this.selectedTab.Name != "SlimeChat")
             {
-                if (GUILayout.Button("X", style2, new GUILayoutOption[] { GUILayout.Height(50f), GUILayout.Width(50f) }))
+                if (GUILayout.Button("X", style2, GUILayout.Height(50f), GUILayout.Width(50f)))
                 {
                     if(!selectedTab.IsRoom)
                         SlimeChat.ChatMessages.Remove(this.selectedTab.Name);
@@ -335,7 +335,7 @@ public class SlimeChatUI : MonoBehaviour
                     this.selectedTab = SlimeChat.Tabs[0];
                 }
             }
-            else if (GUILayout.Button("Rooms", style2, new GUILayoutOption[] { GUILayout.Height(50f), GUILayout.Width(130f) }))
+            else if (GUILayout.Button("Rooms", style2, GUILayout.Height(50f), GUILayout.Width(130f)))
             {
                 this.showRooms = true;
             }
@@ -366,7 +366,7 @@ public class SlimeChatUI : MonoBehaviour
         PlayerPrefs.SetInt("HideJoinLeft", SlimeChat.HideJoinLeft ? 1 : 0);
         PlayerPrefs.Save();
         SlimeChat.Disconnect();
-        SlimeChat.OnNewMessage -= new OnNewMessageHandler(this.OnNewMessage);
+        SlimeChat.OnNewMessage -= this.OnNewMessage;
     }
 
     private void OnApplicationQuit()
