@@ -19,7 +19,7 @@ public class SlimeChatUI : MonoBehaviour
     private string roomname = string.Empty;
     private float fadeOut = 400f;
     private float fadeOutTime= 30f;
-    private string fadeouttime = string.Empty;
+    private string fadeOutTimeText = string.Empty;
     private bool showsettings;
 
     private void Awake()
@@ -27,7 +27,7 @@ public class SlimeChatUI : MonoBehaviour
         SlimeChat.FadeOutTime = PlayerPrefs.GetInt("FadeOutTime", 30);
         SlimeChat.HideChat = PlayerPrefs.GetInt("HideChat", 0) == 1;
         SlimeChat.HideJoinLeft = PlayerPrefs.GetInt("HideJoinLeft", 0) == 1;
-        this.fadeouttime = SlimeChat.FadeOutTime.ToString();
+        this.fadeOutTimeText = SlimeChat.FadeOutTime.ToString();
         SlimeChat.Connect();
         SlimeChat.OnNewMessage += this.OnNewMessage;
         this.selectedTab = SlimeChat.Tabs[0];
@@ -105,14 +105,14 @@ public class SlimeChatUI : MonoBehaviour
         style.alignment = TextAnchor.MiddleCenter;
         style.fontSize = 30;
         GUILayout.Label("Slime Rancher Chat - Online: " + SlimeChat.Players.Count, style, GUILayout.Width(Screen.width));
-        GUIStyle style2 = new GUIStyle(GUI.skin.GetStyle("button"));
-        style2.alignment = TextAnchor.MiddleCenter;
-        style2.wordWrap = false;
-        style2.normal.textColor = Color.black;
-        style2.normal.background = this.messageTex;
-        style2.fontSize = 30;
+        GUIStyle buttonStyle = new GUIStyle(GUI.skin.GetStyle("button"));
+        buttonStyle.alignment = TextAnchor.MiddleCenter;
+        buttonStyle.wordWrap = false;
+        buttonStyle.normal.textColor = Color.black;
+        buttonStyle.normal.background = this.messageTex;
+        buttonStyle.fontSize = 30;
         GUILayout.BeginHorizontal();
-        if (GUILayout.Button("<", style2, GUILayout.Width(40f)))
+        if (GUILayout.Button("<", buttonStyle, GUILayout.Width(40f)))
         {
             this.scrollTabs += new Vector2(-50f, 0f);
         }
@@ -122,20 +122,20 @@ public class SlimeChatUI : MonoBehaviour
         {
             if (SlimeChat.HasUnreadMessage(current.Name, current.IsRoom))
             {
-                style2.normal.textColor = Color.blue;
+                buttonStyle.normal.textColor = Color.blue;
             }
-            if (GUILayout.Button("#" + current.Name, style2, GUILayout.MaxWidth(200f)))
+            if (GUILayout.Button("#" + current.Name, buttonStyle, GUILayout.MaxWidth(200f)))
             {
                 this.selectedTab = current;
                 this.scroll = new Vector2(0f, 1000000f);
                 this.showRooms = false;
                 this.createroom = false;
             }
-            style2.normal.textColor = Color.black;
+            buttonStyle.normal.textColor = Color.black;
         }
         GUILayout.EndHorizontal();
         GUILayout.EndScrollView();
-        if (GUILayout.Button(">", style2, GUILayout.Width(40f)))
+        if (GUILayout.Button(">", buttonStyle, GUILayout.Width(40f)))
         {
             this.scrollTabs += new Vector2(50f, 0f);
         }
@@ -150,12 +150,12 @@ public class SlimeChatUI : MonoBehaviour
         {
             if (this.selectedTab.Name == "SlimeChat" && this.showRooms)
             {
-                if (GUILayout.Button("Create Room", style2))
+                if (GUILayout.Button("Create Room", buttonStyle))
                 {
                     this.createroom = true;
                     this.showRooms = false;
                 }
-                if (GUILayout.Button("Settings", style2))
+                if (GUILayout.Button("Settings", buttonStyle))
                 {
                     this.showsettings = true;
                     this.showRooms = false;
@@ -164,7 +164,7 @@ public class SlimeChatUI : MonoBehaviour
                 foreach (string current in SlimeChat.RoomMessages.Keys)
                 {
                     if (!SlimeChat.IsInRoom(current))
-                        if (GUILayout.Button("Join #" + current, style2))
+                        if (GUILayout.Button("Join #" + current, buttonStyle))
                         {
                             TabInfo tab = new TabInfo(current, true);
                             SlimeChat.Tabs.Add(tab);
@@ -173,7 +173,7 @@ public class SlimeChatUI : MonoBehaviour
                         }
                 }
                 GUILayout.EndScrollView();
-                if (GUILayout.Button("Back to Chat", style2))
+                if (GUILayout.Button("Back to Chat", buttonStyle))
                 {
                     this.createroom = false;
                     this.showRooms = false;
@@ -187,7 +187,7 @@ public class SlimeChatUI : MonoBehaviour
                 GUILayout.EndHorizontal();
                 if (roomname.Length > 0)
                 {
-                    if (GUILayout.Button("Create Room", style2))
+                    if (GUILayout.Button("Create Room", buttonStyle))
                     {
                         SlimeChat.CreateRoom(roomname);
                         this.createroom = false;
@@ -196,9 +196,9 @@ public class SlimeChatUI : MonoBehaviour
                 }
                 else
                 {
-                    GUILayout.Label("Room name is to short!", style2);
+                    GUILayout.Label("Room name is to short!", buttonStyle);
                 }
-                if (GUILayout.Button("Back to Chat", style2))
+                if (GUILayout.Button("Back to Chat", buttonStyle))
                 {
                     this.createroom = false;
                     this.showRooms = false;
@@ -210,14 +210,14 @@ public class SlimeChatUI : MonoBehaviour
                 SlimeChat.HideJoinLeft = GUILayout.Toggle(SlimeChat.HideJoinLeft, " Hide Join/Left messages");
                 GUILayout.BeginHorizontal();
                     GUILayout.Label("Fade out time (0 = never)");
-                    fadeouttime = GUILayout.TextField(fadeouttime, 3);
-                    fadeouttime = Regex.Replace(fadeouttime, "[^0-9]", string.Empty);
-                    if (!int.TryParse(fadeouttime, out SlimeChat.FadeOutTime))
+                    fadeOutTimeText = GUILayout.TextField(fadeOutTimeText, 3);
+                    fadeOutTimeText = Regex.Replace(fadeOutTimeText, "[^0-9]", string.Empty);
+                    if (!int.TryParse(fadeOutTimeText, out SlimeChat.FadeOutTime))
                     {
                         SlimeChat.FadeOutTime = 30;
                     }
                 GUILayout.EndHorizontal();
-                if (GUILayout.Button("Save & Back", style2))
+                if (GUILayout.Button("Save & Back", buttonStyle))
                 {
                     this.showsettings = false;
                 }
@@ -307,7 +307,7 @@ public class SlimeChatUI : MonoBehaviour
             GUI.SetNextControlName("FocusChat");
             GUILayout.BeginHorizontal();
             this.chatMessage = GUILayout.TextField(this.chatMessage, GUILayout.Height(50f), GUILayout.Width((this.selectedTab.Name == "SlimeChat") ? (Screen.width - 210) : (Screen.width - 130)));
-            if (GUILayout.Button("Send", style2, GUILayout.Height(50f), GUILayout.Width(80f)) && this.chatMessage.Length > 0)
+            if (GUILayout.Button("Send", buttonStyle, GUILayout.Height(50f), GUILayout.Width(80f)) && this.chatMessage.Length > 0)
             {
                 if (!selectedTab.IsRoom && this.selectedTab.Name == "SlimeChat")
                 {
@@ -325,7 +325,7 @@ public class SlimeChatUI : MonoBehaviour
             }
             if (this.selectedTab.Name != "SlimeChat")
             {
-                if (GUILayout.Button("X", style2, GUILayout.Height(50f), GUILayout.Width(50f)))
+                if (GUILayout.Button("X", buttonStyle, GUILayout.Height(50f), GUILayout.Width(50f)))
                 {
                     if(!selectedTab.IsRoom)
                         SlimeChat.ChatMessages.Remove(this.selectedTab.Name);
@@ -335,7 +335,7 @@ public class SlimeChatUI : MonoBehaviour
                     this.selectedTab = SlimeChat.Tabs[0];
                 }
             }
-            else if (GUILayout.Button("Rooms", style2, GUILayout.Height(50f), GUILayout.Width(130f)))
+            else if (GUILayout.Button("Rooms", buttonStyle, GUILayout.Height(50f), GUILayout.Width(130f)))
             {
                 this.showRooms = true;
             }
